@@ -11,7 +11,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using VPN.HappProvider;
 using VPN.Models;
 using VPN.Services;
 using VPN.Views;

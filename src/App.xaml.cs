@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace VPN;
+
+public partial class App : Application
+{
+}

@@ -70,7 +70,7 @@ public partial class PaymentWindow : Window
         AddSectionTitle("Способ оплаты");
         var modePanel = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
         recurrentModeRadio = AddRadio(modePanel, "Ежемесячный автоплатёж", true, (_, _) => UpdatePaymentModeUi());
-        oneTimeModeRadio = AddRadio(modePanel, "Разовый платёж без автопродления", !renewMode, (_, _) => UpdatePaymentModeUi());
+        oneTimeModeRadio = AddRadio(modePanel, "Разовый платёж без автопродления", renewMode, (_, _) => UpdatePaymentModeUi());
         if (renewMode)
         {
             oneTimeModeRadio.IsChecked = true;

@@ -19,7 +19,6 @@ public sealed class ControlPlaneClient
     public sealed record PaymentIntent(string OrderId, string Provider, JsonElement? WidgetPayload);
 
     public sealed record PaymentStatusResult(
-        string OrderId,
         string Status,
         bool Paid,
         string? Message,

@@ -16,7 +16,7 @@ namespace VPN.Services;
 /// </summary>
 public sealed class SingBoxTunnelService
 {
-    public const string TunInterfaceName = "vpn-tun";
+    private const string TunInterfaceName = "vpn-tun";
     private const int TunMtu = 1380;
     private static readonly TimeSpan StartupGrace = TimeSpan.FromMilliseconds(1500);
 

@@ -395,7 +395,9 @@ public partial class PaymentWindow : Window
             assetsFolder,
             Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
 
-        paymentWebView.Source = new Uri("https://payment.vpn-service.example/cloudpayments_widget.html");
+        // Navigate loads the page again even when the reused WebView already shows it, so
+        // NavigationCompleted fires on every opening.
+        paymentWebView.CoreWebView2.Navigate("https://payment.vpn-service.example/cloudpayments_widget.html");
     }
 
     private void OnWebMessageReceived(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)

@@ -487,8 +487,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         // Once a direct ping to the server is known, the tunnel result is the direct figure plus
         // the exit probe, so the number stays comparable with the pre-connect reading. With direct
-        // 40 and probe 25 the result is 65. A failed probe adds 0.
-        if (lastDirectServerPingMs.HasValue)
+        // 40 and probe 25 the result is 65. A failed probe falls through to the endpoint check.
+        if (lastDirectServerPingMs.HasValue && tunnelProbe.HasValue)
             return Math.Max(1, lastDirectServerPingMs.Value + Math.Max(0, tunnelProbe.GetValueOrDefault()));
 
         // Readings of 5 ms or less through the tunnel are treated as too fast to be a real round
@@ -507,9 +507,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return endpointPing.Value;
         }
 
-        // When every probe fails, the last good sample is repeated instead of a timeout. The
-        // history then records success, so loss is not counted for this round.
-        return lastSuccessfulPingMs;
+        // When every probe fails, the round is a timeout and is counted as loss.
+        return null;
     }
 
     private static Task<int?> MeasureServerEndpointLatencyAsync(

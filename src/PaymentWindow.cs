@@ -129,13 +129,13 @@ public partial class PaymentWindow : Window
     {
         // The plan container is found by its Name among FormRoot's children. If it is absent,
         // rendering does nothing.
-        var host = FormRoot.Children.OfType<StackPanel>().FirstOrDefault(p => p.Name == "PlanListHost");
-        if (host == null)
+        var planHost = FormRoot.Children.OfType<StackPanel>().FirstOrDefault(p => p.Name == "PlanListHost");
+        if (planHost == null)
         {
             return;
         }
 
-        host.Children.Clear();
+        planHost.Children.Clear();
         planCards.Clear();
 
         foreach (var plan in plans)
@@ -179,7 +179,7 @@ public partial class PaymentWindow : Window
             // Ids are compared case-insensitively. A later plan with the same id replaces the
             // earlier card in the map, though both cards are still displayed.
             planCards[plan.Id] = card;
-            host.Children.Add(card);
+            planHost.Children.Add(card);
         }
 
         // If the preselected id (initially "month") is not among the loaded plans, the first plan

@@ -146,9 +146,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private void AnimatePingGraph()
     {
         pingGraphPhase += IsTunnelRunning ? 0.1 : 0.05;
-        var sourceValues = pingGraphTargetValues.Count == 0
-            ? new List<double>()
-            : pingGraphTargetValues.ToList();
+        var sourceValues = pingGraphTargetValues.ToList();
 
         // A single value is doubled, so the scale and graph get a flat line.
         if (sourceValues.Count == 1)
@@ -551,10 +549,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         try
         {
             using var ping = new Ping();
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            linked.CancelAfter(timeout);
-            // SendPingAsync is given only the timeout, with a floor of 250 ms. The linked token is
-            // set to cancel, but it is never passed to the ping.
+            // SendPingAsync is given only the timeout, with a floor of 250 ms. The cancellation
+            // token is not passed to the ping.
             var reply = await ping.SendPingAsync(host, (int)Math.Max(250, timeout.TotalMilliseconds));
             return reply.Status == IPStatus.Success ? (int)Math.Max(1, reply.RoundtripTime) : null;
         }
